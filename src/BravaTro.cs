@@ -44,6 +44,11 @@ namespace Resto.Front.Api.BravaTro
                 .Notifications
                 .NavigatingToPaymentScreen
                 .Subscribe(NavigatingToPaymentScreen));
+            subscriptions.Push(PluginContext
+                .Notifications
+                .OrderEditCardSlided
+                .Subscribe(OrderEditCardSlided));
+            subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("LANRODEX", LANRODEXButtonClick));
 
             subscriptions.Push(PluginContext
                 .Notifications

@@ -66,6 +66,17 @@ namespace Resto.Front.Api.BravaTro
         public List<Payment> Payments { get; set; }
     }
 
+    public class CheckLine
+    {
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Price { get; set; }
+        public string Count { get; set; }
+        public string Summa { get; set; }
+        public List<object> Discounts { get; set; }
+        public List<Taxis> Taxes { get; set; }
+    }
+
     public class Taxis
     {
         public string Id { get; set; }
