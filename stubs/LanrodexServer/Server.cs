@@ -62,8 +62,8 @@ namespace LanrodexServer
                 }
                 var request = ctx.Request;
                 var body = new StreamReader(request.InputStream).ReadToEnd();
-                Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery} {body}");
                 (int status, string answer) = Answer(request.Url.AbsolutePath.Trim('/'), request.QueryString["MediaNum"], body);
+                Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery} -> {status} {answer}");
                 ctx.Response.StatusCode = status;
                 ctx.Response.ContentType = status == 200 ? "application/json" : "text/plain; charset=utf-8";
                 ctx.Response.OutputStream.Write(Encoding.UTF8.GetBytes(answer));
