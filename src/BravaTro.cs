@@ -90,7 +90,7 @@ namespace Resto.Front.Api.BravaTro
                 };
                 Storage.AddData(storage_data);
                 PluginContext.Operations.AddNotificationMessage(
-                    $"Клиент {balance_response.Client?.FullName}, баланс: {balance_response.Wallets.FirstOrDefault().Balance}"
+                    $"Клиент {balance_response.Client?.FullName}, баланс: {balance_response.Wallets?.FirstOrDefault()?.Balance}"
                     , "LANRODEX"
                     , TimeSpan.FromSeconds(15)
                     );
@@ -199,7 +199,7 @@ namespace Resto.Front.Api.BravaTro
                 };
                 Storage.AddData(storage_data);
                 PluginContext.Operations.AddNotificationMessage(
-                   $"Клиент {balance_response.Client?.FullName}, баланс: {balance_response.Wallets.FirstOrDefault().Balance}"
+                   $"Клиент {balance_response.Client?.FullName}, баланс: {balance_response.Wallets?.FirstOrDefault()?.Balance}"
                    , "LANRODEX"
                    , TimeSpan.FromSeconds(15)
                    );

@@ -66,12 +66,14 @@ namespace Resto.Front.Api.BravaTro {
             }
             catch (WebException ex)
             {
-                // The stream is read but not disposed. Its text is also logged at Info level
-                // rather than Error.
-                var resp = ex.Response?.GetResponseStream();
+                // The response is disposed with its stream and reader. Its text is logged at Info
+                // level rather than Error.
+                using var response = ex.Response;
+                var resp = response?.GetResponseStream();
                 if (resp != null)
                 {
-                    var text = new StreamReader(resp).ReadToEnd();
+                    using var reader = new StreamReader(resp);
+                    var text = reader.ReadToEnd();
                     PluginContext.Log.Info(text);
                     error = text;
                     return null;
@@ -112,10 +114,12 @@ namespace Resto.Front.Api.BravaTro {
             }
             catch (WebException ex)
             {
-                var resp = ex.Response?.GetResponseStream();
+                using var response = ex.Response;
+                var resp = response?.GetResponseStream();
                 if (resp != null)
                 {
-                    var text = new StreamReader(resp).ReadToEnd();
+                    using var reader = new StreamReader(resp);
+                    var text = reader.ReadToEnd();
                     PluginContext.Log.Info(text);
                     error = text;
                     return null;

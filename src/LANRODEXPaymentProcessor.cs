@@ -54,10 +54,8 @@ namespace Resto.Front.Api.BravaTro
                     throw new PaymentActionFailedException(error);
 
                 BravaTro.Storage.AddData(new LANRODEXData { orderId = orderId, balance = balance_response, card = card });
-                // FirstOrDefault on Wallets yields the element default when the list is empty.
-                // Wallets is a struct or class not shown here, so the balance text may come out
-                // blank.
-                PluginContext.Operations.AddNotificationMessage($"Клиент {balance_response.Client?.FullName}, баланс: {balance_response.Wallets?.FirstOrDefault().Balance}", "LANRODEX", TimeSpan.FromSeconds(15));
+                // With no wallets, null or empty, the balance text comes out blank.
+                PluginContext.Operations.AddNotificationMessage($"Клиент {balance_response.Client?.FullName}, баланс: {balance_response.Wallets?.FirstOrDefault()?.Balance}", "LANRODEX", TimeSpan.FromSeconds(15));
                 // Each discounts setting entry has the form "serverDiscountId|discountTypeName",
                 // and the first entry whose id matches wins.
                 var discount = Settings.Default.discounts.Cast<string>().FirstOrDefault(a => a.Split('|')[0] == balance_response.DiscountId);

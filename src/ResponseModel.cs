@@ -24,8 +24,9 @@ namespace Resto.Front.Api.BravaTro
         public Client Client { get; set; }
         public string DiscountId { get; set; }
         /// <summary>
-        /// Callers read Wallets.FirstOrDefault().Balance directly, so a null or empty list throws
-        /// there and lands in the callers' catch blocks.
+        /// The notifications show a blank balance for a null or empty list. NavigatingToPaymentScreen
+        /// and OnPaymentAdded read Wallets.FirstOrDefault().Balance, so an empty list (in the first,
+        /// a null one too) throws there and lands in their catch blocks.
         /// </summary>
         public List<Wallet> Wallets { get; set; }
     }
