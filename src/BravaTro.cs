@@ -233,10 +233,10 @@ namespace Resto.Front.Api.BravaTro
         public static void SetDiscount(IDiscountType Discount, IOrder order, IOperationService os)
         {
             PluginContext.Log.Info("Settings discount: " + Discount?.Name);
-            var gliga = order.AppliedDiscounts.FirstOrDefault();
+            var applied_discount = order.AppliedDiscounts.FirstOrDefault();
             // Only the first applied discount is compared; if it already matches, the order is
             // left untouched.
-            if (gliga != null && gliga.Discount.DiscountType.Id == Discount.Id)
+            if (applied_discount != null && applied_discount.Discount.DiscountType.Id == Discount.Id)
             {
                 PluginContext.Log.Info("Скидка уже присутствует");
                 return;
