@@ -152,18 +152,18 @@ namespace Resto.Front.Api.BravaTro
 
                 // Only the first payment of this type on the order is edited. A sum of 0 deletes
                 // it, and if no such payment exists a sum of 0 does nothing.
-                var pay_types = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
-                if (pay_types != null)
+                var payment_item = order.Payments.FirstOrDefault(a => a.Type.Id == type.Id);
+                if (payment_item != null)
                 {
                     if (sum == 0)
                     {
-                        PluginContext.Log.Info($"Delete type {pay_types.Type.Name}");
-                        edit_session.DeletePaymentItem(pay_types, order);
+                        PluginContext.Log.Info($"Delete type {payment_item.Type.Name}");
+                        edit_session.DeletePaymentItem(payment_item, order);
                     }
                     else
                     {
-                        PluginContext.Log.Info($"Change type {pay_types.Type.Name}");
-                        edit_session.ChangePaymentItemSum(sum, min, max, pay_types, order);
+                        PluginContext.Log.Info($"Change type {payment_item.Type.Name}");
+                        edit_session.ChangePaymentItemSum(sum, min, max, payment_item, order);
                     }
                     operations.SubmitChanges(operations.AuthenticateByPin("<PIN>"), edit_session);
                 }
@@ -172,8 +172,8 @@ namespace Resto.Front.Api.BravaTro
                     PluginContext.Log.Info($"add type {type.Name}");
                     // The new item is added and then given explicit min and max bounds, so the
                     // cashier cannot raise it above the balance cap.
-                    var item_stub = edit_session.AddPaymentItem(sum, null, type, order);
-                    edit_session.ChangePaymentItemSum(sum, min, max, item_stub, order);
+                    var added_item = edit_session.AddPaymentItem(sum, null, type, order);
+                    edit_session.ChangePaymentItemSum(sum, min, max, added_item, order);
                     operations.SubmitChanges(operations.AuthenticateByPin("<PIN>"), edit_session);
                 }
             }
