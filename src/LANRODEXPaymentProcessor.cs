@@ -275,7 +275,7 @@ namespace Resto.Front.Api.BravaTro
                     Count = item.Amount.ToString(),
                     Summa = ((int)(item.ResultSum * 100)).ToString(),
                     Discounts = new List<object> { new { Value = (int)((item.Price * item.Amount - item.ResultSum) * 100) } },
-                    Taxes = new List<Taxis> { new Taxis { Value = (int)(item.TaxPercent.GetValueOrDefault() * item.ResultSum / (item.TaxPercent.GetValueOrDefault() + 100) * 100) } },
+                    Taxes = new List<Tax> { new Tax { Value = (int)(item.TaxPercent.GetValueOrDefault() * item.ResultSum / (item.TaxPercent.GetValueOrDefault() + 100) * 100) } },
                 });
 
                 foreach (var modifier in item.AssignedModifiers)
@@ -288,7 +288,7 @@ namespace Resto.Front.Api.BravaTro
                         Count = modifier.Amount.ToString(),
                         Summa = ((int)(modifier.ResultSum * 100)).ToString(),
                         Discounts = new List<object> { new { Value = (int)((modifier.Price * modifier.Amount - modifier.ResultSum) * 100) } },
-                        Taxes = new List<Taxis> { new Taxis { Value = (int)(modifier.TaxPercent.GetValueOrDefault() * modifier.ResultSum / (modifier.TaxPercent.GetValueOrDefault() + 100) * 100) } },
+                        Taxes = new List<Tax> { new Tax { Value = (int)(modifier.TaxPercent.GetValueOrDefault() * modifier.ResultSum / (modifier.TaxPercent.GetValueOrDefault() + 100) * 100) } },
                     });
                 }
             }

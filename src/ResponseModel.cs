@@ -75,10 +75,10 @@ namespace Resto.Front.Api.BravaTro
         public string Count { get; set; }
         public string Summa { get; set; }
         public List<object> Discounts { get; set; }
-        public List<Taxis> Taxes { get; set; }
+        public List<Tax> Taxes { get; set; }
     }
 
-    public class Taxis
+    public class Tax
     {
         public string Id { get; set; }
         public string Rate { get; set; }
