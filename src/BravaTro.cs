@@ -155,7 +155,7 @@ namespace Resto.Front.Api.BravaTro
                     // ResultSum 1200, the payment is min(1200, 1500) = 1200.
                     decimal wallet_balance = Math.Min(PluginContext.Operations.GetOrderById(ctx.Order.Id).ResultSum, balance_response.Wallets.FirstOrDefault().Balance / 100);
 
-                    LANRODEXPaymentProcessor.SetType(PaymentType, ctx.Order.Id, (decimal)wallet_balance, decimal.Zero, (decimal)wallet_balance, ctx.OperationService);
+                    LANRODEXPaymentProcessor.SetType(PaymentType, ctx.Order.Id, wallet_balance, decimal.Zero, wallet_balance, ctx.OperationService);
                 }
                 Storage.Save();
             }
