@@ -13,8 +13,6 @@ using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ComponentModel = System.ComponentModel;
-using LinqExpressions = System.Linq.Expressions;
 
 namespace Resto.Front.Api.BravaTro
 {
