@@ -98,7 +98,7 @@ namespace Resto.Front.Api.BravaTro
     public class TransactionResponse
     {
         /// <summary>
-        /// Stored with LANRODEXData as transaction_response; in the shown code nothing assigns it.
+        /// Stored with LANRODEXData as transaction_response by Pay, and read back by ReturnPaymentWithoutOrder.
         /// </summary>
         public List<PaymentItem> paymentItems { get; set; }
         public string card { get; set; }
