@@ -184,7 +184,7 @@ namespace BravaTro.Tests
         }
 
         [Fact]
-        public void ServerUnreachable_ShowsServerErrorAndTheJobFails()
+        public void ServerUnreachable_ShowsServerErrorAndPaymentFails()
         {
             till.SwipeCard("1001");
             till.GoToPaymentScreen();
