@@ -191,7 +191,6 @@ namespace Resto.Front.Api.BravaTro
                 // the whole split of the check.
                 var payments = GetPayments(order, paymentItem.Type);
                 var bonus_service_data = BravaTro.Storage.GetData(order.Id);
-                BalanceResponse balance_response = bonus_service_data.balance;
                 // Amounts travel as whole hundredths in strings. The int cast truncates, so 12.345
                 // becomes "1234". Type "2" marks the loyalty payment, as against 0 for cash and 1
                 // for card in GetTypePayment.
