@@ -98,7 +98,8 @@ namespace Resto.Front.Api.BravaTro
     public class TransactionResponse
     {
         /// <summary>
-        /// Stored with LANRODEXData as transaction_response by Pay, and read back by ReturnPaymentWithoutOrder.
+        /// Stored with LANRODEXData as transaction_response by Pay, and read back by
+        /// ReturnPaymentWithoutOrder.
         /// </summary>
         public List<PaymentItem> paymentItems { get; set; }
         public string card { get; set; }
